@@ -265,9 +265,9 @@ namespace CVApp
             var classes = ((float[])defPrediction["detection_classes"]).ToList();
             for (int i=0; i< ((float[])tablePrediction["table_classes"]).Length; i++)
             {
-                // Example: with 5 default labels, table class 2 becomes 2 + 5 - 1 = 6. The first
-                // table entry is always forced to class 0, whatever its own class is.
-                classes.Add(i == 0 ? 0 : ((float[])tablePrediction["table_classes"])[i] + CLASSES_NO - 1);
+                // Example: with 5 default labels, table class 2 becomes 2 + 5 - 1 = 6. Table class 0
+                // stays 0, the label that both models share.
+                classes.Add(((float[])tablePrediction["table_classes"])[i] == 0 ? 0 : ((float[])tablePrediction["table_classes"])[i] + CLASSES_NO - 1);
             }
             result["detection_classes"] = classes;
 
