@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using CVApp;
@@ -46,6 +47,18 @@ namespace CV.Tests
 
             var e = Assert.Throws<Exception>(() => CVApp.CVApp.Instance.Start("model", "table_model"));
             Assert.Equal("Missing, invalid or expired license", e.Message);
+        }
+
+        [Fact]
+        public void CustomCommand222RestartsThroughStartAndOthersAreOnlyLogged()
+        {
+            ClearLicensing();
+            MethodInfo onCustomCommand = typeof(CVService.CVService).GetMethod("OnCustomCommand", BindingFlags.NonPublic | BindingFlags.Instance);
+            var service = new CVService.CVService();
+
+            onCustomCommand.Invoke(service, new object[] { 111 });
+            var e = Assert.Throws<TargetInvocationException>(() => onCustomCommand.Invoke(service, new object[] { CVConstants.RestartCmd }));
+            Assert.Equal(CVConstants.InvalidLicense, e.InnerException.Message);
         }
 
         [Fact]
