@@ -56,12 +56,10 @@ namespace TensorFlow
     {
         private readonly object _value;
 
-        private TFTensor(object value)
+        internal TFTensor(object value)
         {
             _value = value;
         }
-
-        internal static TFTensor Of(object value) => new TFTensor(value);
 
         public static TFTensor CreateString(byte[][] buffer, TFShape shape) => new TFTensor(buffer);
 
@@ -183,7 +181,7 @@ namespace TensorFlow
                     ["strided_slice_2"] = new[] { new int[_session._flagsLabels.Length] },
                     ["flags_labels"] = Strings(_session._flagsLabels),
                 };
-                return _fetches.Select(name => TFTensor.Of(outputs[name])).ToArray();
+                return _fetches.Select(name => new TFTensor(outputs[name])).ToArray();
             }
         }
     }
