@@ -84,6 +84,8 @@ namespace CV.Tests
                 stop.Set();
                 thread.Join();
             }
+            // Stopping ends the helper with the server it runs, so the helper port is free again.
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", helperPort));
         }
 
         [Fact]

@@ -198,9 +198,9 @@ namespace CVApp
                         try
                         {
                             _logger.Info($"Kill post-processing server, pid = {ppServerProcess.Id}");
-                            // Kill ends only the process that was started here, the batch file
-                            // host. Processes it spawned may keep running.
-                            ppServerProcess.Kill();
+                            // taskkill /T ends the batch file host together with the processes
+                            // it spawned, so the server does not keep holding the port.
+                            Process.Start(new ProcessStartInfo("taskkill", $"/PID {ppServerProcess.Id} /T /F") { UseShellExecute = false }).WaitForExit();
                             _logger.Info("Post-processing server killed");
                         }
                         catch(Exception e)

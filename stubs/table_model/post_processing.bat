@@ -1,8 +1,10 @@
-#!/usr/bin/env python3
+#!/bin/sh
 # Stand-in for the table model's post-processing helper, an outside program that can't be had
-# here. CVApp starts it in this folder with its port as the only argument. It serves
+# here. CVApp starts it in this folder with its port as the only argument. Like a batch file, it
+# runs the server as a child process: python3, with the program below. The server serves
 # POST /postprocessing on 127.0.0.1 and answers the detections it was sent whose score is at
 # least 0.5; with detect_tables "1", also one [[index]] grid for each of them. Runs until killed.
+python3 - "$1" <<'EOF'
 import json
 import sys
 from http.server import BaseHTTPRequestHandler, HTTPServer
@@ -37,3 +39,4 @@ class Handler(BaseHTTPRequestHandler):
 
 
 HTTPServer(("127.0.0.1", int(sys.argv[1])), Handler).serve_forever()
+EOF
