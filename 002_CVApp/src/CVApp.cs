@@ -85,7 +85,7 @@ namespace CVApp
                 }
 
                 // Model loading can take a while and throws on failure. In that case the helper
-                // thread has already started and keeps running.
+                // thread has already started, and the catch below ends it.
                 _model = new CVModel(_port + 1, modelDir, tableModelDir);
                 CVController.Model = _model;
 
@@ -98,6 +98,9 @@ namespace CVApp
             catch(Exception e)
             {
                 _logger.Error(e, $"Computer vision service failed to start at {url}");
+                // Stop() does nothing while _app is null, so what this start began ends here.
+                EndPostProcessing();
+                _model?.Stop();
                 throw;
             }
         }
@@ -212,6 +215,8 @@ namespace CVApp
                     // Reaching this line means the helper exited on its own. Clearing the
                     // reference makes the next pass start a new one.
                     _logger.Error($"Post-processing server exited, code = {ppServerProcess.ExitCode}. Restart in 3 seconds");
+                    ppServerProcess.Dispose();
+                    ppExitSignal.Dispose();
                     ppServerProcess = null;
 
                 }

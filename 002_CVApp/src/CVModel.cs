@@ -67,7 +67,7 @@ namespace CVApp
         {
             // A single string tensor of shape [1] holds the encoded image bytes. The same tensor
             // is fed to both models.
-            TFTensor tensor = TFTensor.CreateString(new byte[][] { imageData }, new TFShape(1));
+            using TFTensor tensor = TFTensor.CreateString(new byte[][] { imageData }, new TFShape(1));
 
             DateTime start = DateTime.Now;
             _logger.Info($"CLIENT {reqInfo.Client}, trace: {reqInfo.RefId}: Default model prediction starts");
@@ -153,6 +153,8 @@ namespace CVApp
             {
                 flags_labels[i] = Encoding.UTF8.GetString(flags_labels_t[i]);
             }
+            // The values above are copies, so the native output tensors are released here.
+            Array.ForEach(tensors, t => t.Dispose());
 
             return new Dictionary<string, object>()
             {
@@ -201,6 +203,7 @@ namespace CVApp
             {
                 labels[i] = Encoding.UTF8.GetString(labels_t[i]);
             }
+            Array.ForEach(tensors, t => t.Dispose());
 
             // Plain HTTP on loopback. The port is the service port + 1 that was passed to the
             // helper.

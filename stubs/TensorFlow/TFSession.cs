@@ -52,7 +52,7 @@ namespace TensorFlow
         public string Name { get; set; }
     }
 
-    public class TFTensor
+    public class TFTensor : IDisposable
     {
         private readonly object _value;
 
@@ -66,6 +66,10 @@ namespace TensorFlow
         public static byte[][] DecodeMultiDimensionString(TFTensor tensor) => (byte[][])tensor._value;
 
         public object GetValue(bool jagged = false) => _value;
+
+        public void Dispose()
+        {
+        }
     }
 
     public class TFSession : IDisposable
