@@ -104,6 +104,7 @@ namespace CVTray
                 // reads as false; any text other than true or false throws here.
                 _saveRequests = bool.Parse((registryKey.GetValue("SaveRequest") as string) ?? false.ToString());
                 _reqDataFolder = registryKey.GetValue("RequestDataDir") as string;
+                registryKey.Close();
             }
 
             // Starting is only enabled with a valid, unexpired licence; stopping is always
@@ -165,6 +166,9 @@ namespace CVTray
                 if (IsServiceStopped(cv))
                 {
                     // Start
+                    // A service that is still stopping can only be started once it has stopped.
+                    if (cv.Status == System.ServiceProcess.ServiceControllerStatus.StopPending)
+                        cv.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, System.TimeSpan.FromSeconds(15));
                     cv.Start();
                     // Start returns before the service is up; waiting up to 15 seconds lets a slow
                     // or failing start surface as the TimeoutException handled below.
@@ -201,6 +205,9 @@ namespace CVTray
                 form.Port = _port;
                 form.SaveRequests = _saveRequests;
                 form.ShowDialog();
+                // A dialog shown modally is not disposed on close. Port, SaveRequests and
+                // ApplyChange are plain properties, still read below.
+                form.Dispose();
             }
 
             // Settings are written only when the form reports a confirmed change.
@@ -260,6 +267,7 @@ namespace CVTray
 
             form = new LicensingForm();
             form.ShowDialog();
+            form.Dispose();
         }
 
         private void BrowseLog_Click(object sender, System.EventArgs e)
@@ -302,6 +310,7 @@ namespace CVTray
             // The License value is expected as a string; another registry kind would make this
             // cast throw.
             var licenseBase64 = (string)registryKey.GetValue("License");
+            registryKey.Close();
             if (licenseBase64 != null)
             { 
                 var license = CVLicense.LicenseModel.Deserialize(licenseBase64);
@@ -346,6 +355,7 @@ namespace CVTray
                 // The cast expects a DWORD Port value; a missing key or value gives the default
                 // 8051.
                 var port = (int)(registryKey?.GetValue("Port") ?? 8051);
+                registryKey?.Close();
                 
                 ni.Text = $"https://{System.Net.Dns.GetHostName()}:{port}";
             }
@@ -353,6 +363,7 @@ namespace CVTray
             {
                 ni.Text = "Service is not running";
             }
+            System.Array.ForEach(services, s => s.Dispose());
         }
 
         public void Display()

@@ -28,7 +28,7 @@ namespace System.ServiceProcess
         }
     }
 
-    internal class ServiceController
+    internal class ServiceController : IDisposable
     {
         private const string ServicesRegKey = @"SYSTEM\CurrentControlSet\Services";
 
@@ -87,6 +87,10 @@ namespace System.ServiceProcess
                 }
                 Thread.Sleep(100);
             }
+        }
+
+        public void Dispose()
+        {
         }
 
         private void SetValue(string name, object value)
