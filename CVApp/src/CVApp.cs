@@ -20,7 +20,7 @@ namespace CVApp
         private static CVApp _instance = new CVApp();
         private IDisposable _app;
         private CVModel _model;
-        private int _port = 8051;
+        private int _port = CVConstants.Port;
         private ManualResetEvent _ppStopSignal = new ManualResetEvent(false);
         private Thread _ppThread;
 

@@ -36,7 +36,7 @@ namespace CVService
         {
             // Command 222 calls Start again without calling Stop first; any other code is only
             // logged.
-            if (command == 222)
+            if (command == CVApp.CVConstants.RestartCmd)
             {
                 CVApp.CVApp.Instance.Start(@".\model", @".\table_model");
                 cvEventLog.WriteEntry("Computer Vision Service restarted");

@@ -91,7 +91,7 @@ namespace CVTray
             }
 
             // Check if configuration exists
-            _port = 8051;
+            _port = CVApp.CVConstants.Port;
             _saveRequests = false;
             _reqDataFolder = string.Empty;
             var registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\UiPathComputerVision\Settings");
@@ -245,7 +245,7 @@ namespace CVTray
                     // Custom control command 222 goes to the running service so it can pick up the
                     // new port and save setting; it is only sent while the service was seen as
                     // running when the menu opened.
-                    controller.ExecuteCommand(222);
+                    controller.ExecuteCommand(CVApp.CVConstants.RestartCmd);
                 }
 
 
@@ -354,7 +354,7 @@ namespace CVTray
                 var registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\UiPathComputerVision\Settings");
                 // The cast expects a DWORD Port value; a missing key or value gives the default
                 // 8051.
-                var port = (int)(registryKey?.GetValue("Port") ?? 8051);
+                var port = (int)(registryKey?.GetValue("Port") ?? CVApp.CVConstants.Port);
                 registryKey?.Close();
                 
                 ni.Text = $"https://{System.Net.Dns.GetHostName()}:{port}";
