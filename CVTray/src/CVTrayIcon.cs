@@ -27,8 +27,7 @@ namespace CVTray
             _serverUrlItem.ToolTipText = "Click to copy server URL";
             m.Items.Add(_serverUrlItem);
 
-            var menuItem = new ToolStripSeparator();
-            m.Items.Add(menuItem);
+            m.Items.Add(new ToolStripSeparator());
 
             _startStopItem = new ToolStripMenuItem();
             _startStopItem.Click += StartStop_Click;
@@ -50,8 +49,7 @@ namespace CVTray
             _browseRequestItem.Visible = false;
             m.Items.Add(_browseRequestItem);
 
-            menuItem = new ToolStripSeparator();
-            m.Items.Add(menuItem);
+            m.Items.Add(new ToolStripSeparator());
 
             var exit = new ToolStripMenuItem();
             exit.Text = "Exit";
@@ -99,7 +97,7 @@ namespace CVTray
             {
                 // The registry value may be absent, so the stored port falls back to the default
                 // 8051 set above; a non-integer value would make the cast throw.
-                _port = (int?)(registryKey.GetValue("Port") ?? _port) ?? _port;
+                _port = (int)(registryKey.GetValue("Port") ?? _port);
                 // SaveRequest is read as a string and parsed with bool.Parse, so a missing value
                 // reads as false; any text other than true or false throws here.
                 _saveRequests = bool.Parse((registryKey.GetValue("SaveRequest") as string) ?? false.ToString());
