@@ -41,9 +41,9 @@ namespace CVApp
             }
 
             DateTime procStartTime = DateTime.Now;
-            IOwinRequest req2 = Request.GetOwinContext().Request;
+            IOwinRequest owinRequest = Request.GetOwinContext().Request;
 
-            RequestInfo reqInfo = new RequestInfo {  Client = $"{req2.RemoteIpAddress}:{req2.RemotePort}" };
+            RequestInfo reqInfo = new RequestInfo {  Client = $"{owinRequest.RemoteIpAddress}:{owinRequest.RemotePort}" };
             _logger.Info($"CLIENT {reqInfo.Client}, trace: {reqInfo.RefId}: Processing request");
 
             JObject result = null;

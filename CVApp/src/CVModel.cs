@@ -134,8 +134,8 @@ namespace CVApp
             var classes_t = (float[][])tensors[2].GetValue(jagged: true);
             var classes = classes_t[0];
 
-            var detection_mask = (int[][])tensors[3].GetValue(jagged: true);
-            var detection_mask_t = detection_mask[0];
+            var detection_mask_t = (int[][])tensors[3].GetValue(jagged: true);
+            var detection_mask = detection_mask_t[0];
             
             var labels_t = TFTensor.DecodeMultiDimensionString(tensors[4]);
             var labels = new string[labels_t.Length];
@@ -160,7 +160,7 @@ namespace CVApp
             {
                 { "detection_boxes", boxes },
                 { "detection_classes", classes },
-                { "detection_mask", detection_mask_t },
+                { "detection_mask", detection_mask },
                 { "detection_scores", scores },
                 { "labels", labels },
                 { "flags", flags },
@@ -194,8 +194,8 @@ namespace CVApp
             var classes_t = (float[][])tensors[2].GetValue(jagged: true);
             var classes = classes_t[0];
 
-            var detection_mask = (int[][])tensors[3].GetValue(jagged: true);
-            var detection_mask_t = detection_mask[0];
+            var detection_mask_t = (int[][])tensors[3].GetValue(jagged: true);
+            var detection_mask = detection_mask_t[0];
 
             var labels_t = TFTensor.DecodeMultiDimensionString(tensors[4]);
             var labels = new string[labels_t.Length];
@@ -215,7 +215,7 @@ namespace CVApp
                 boxes = boxes,
                 scores = scores,
                 classes = classes,
-                masks = detection_mask_t,
+                masks = detection_mask,
                 detect_tables = detectTables ? "1" : "0"
             });
 
